@@ -83,7 +83,7 @@ namespace SupremaBioEntryConnector
 
                 for (int i = 0; i < cntLogR; i++)
                 {
-                    BSSDK.BSLogRecord logH = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
+                    BSSDK.BSLogRecord logH = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
                       typeof(BSSDK.BSLogRecord));
                     this.LogMessage(string.Format("eventTime: {0}, eventType: {1}, subEvent: {2}, tnaEvent: {3}, ", logH.eventTime,
                                 logH.eventType, logH.subEvent, logH.tnaEvent));
@@ -200,6 +200,7 @@ namespace SupremaBioEntryConnector
                     this.LogMessage("Error BS_SetDefaultTimeout:  exception= " + dex.Message, dex);
                 }
 
+                bsResult = BSSDK.BS_ClearLogCache(this._handle);
                 this.LogMessage("result BSSDK.BS_ClearLogCache:  " + bsResult);
                 if (bsResult != 0)
                 {
@@ -625,17 +626,17 @@ namespace SupremaBioEntryConnector
                 {
                     for (int i = 0; i < numUser; ++i)
                     {
-                        userHdrArray[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUserHdrArray.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))),
+                        userHdrArray[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(pUserHdrArray.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr))),
                           typeof(BSSDK.BEUserHdr));
 
                         dataTableUserTemplates = this.GetUserTemplates(userHdrArray[i].userID, userHdrArray[i].numOfFinger);
 
                         Int32 privilege = 0;
-                        if (userHdrArray[i].securityLevel == 0xF1)
+                        if (userHdrArray[i].adminLevel == 0xF1)
                         {
                             privilege = (Int32)DevicesUserType.User;
                         }
-                        else if (userHdrArray[i].securityLevel == 0xF0)
+                        else if (userHdrArray[i].adminLevel == 0xF0)
                         {
                             privilege = (Int32)DevicesUserType.Administrator;
                         }
@@ -793,8 +794,15 @@ namespace SupremaBioEntryConnector
 
                 BSSDK.BSSysInfoConfig sysconfig = new BSSDK.BSSysInfoConfig();
 
+                if (BSSDK.BS_ReadSysInfoConfig(this._handle, ptr) != 0)
+                {
+                    Marshal.FreeHGlobal(ptr);
+                    throw new Exception();
+                }
+
                 sysconfig = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(ptr, typeof(BSSDK.BSSysInfoConfig));
                 Marshal.FreeHGlobal(ptr);
+                buffer = Encoding.ASCII.GetString(sysconfig.firmwareVersion).TrimEnd('\0');
                 return buffer;
             }
             catch
@@ -849,7 +857,7 @@ namespace SupremaBioEntryConnector
 
                 do
                 {
-                    IntPtr pTempLog = new IntPtr(pLogRecordArray.ToInt32() + readLogCount * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
+                    IntPtr pTempLog = new IntPtr(pLogRecordArray.ToInt64() + readLogCount * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
                     if (readLogCount == 0)
                     {
                         bsResult = BSSDK.BS_ReadLog(_handle, 0, 0, ref cntRead, pTempLog);
@@ -871,7 +879,7 @@ namespace SupremaBioEntryConnector
 
                 for (int i = 0; i < readLogCount; ++i)
                 {
-                    BSSDK.BSLogRecord recordLog = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt32() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
+                    BSSDK.BSLogRecord recordLog = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
                       typeof(BSSDK.BSLogRecord));
 
 
