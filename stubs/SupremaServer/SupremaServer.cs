@@ -153,7 +153,8 @@ namespace SupremaServer
                     return null;
 
                 DataTable dataTable = AccessUtils.AccessUtils.GenerateUserInformationTable();
-                AddUserRow(dataTable, reader, reader.Users[ID], String.Empty, reader.Users[ID].securityLevel, true);
+                int privilege = reader.Users[ID].adminLevel == ADMIN_LEVEL_ADMINISTRATOR ? PRIVILEGE_ADMINISTRATOR : PRIVILEGE_USER;
+                AddUserRow(dataTable, reader, reader.Users[ID], String.Empty, privilege, reader.Users[ID].disabled == 0);
                 return dataTable;
             });
 
@@ -200,7 +201,7 @@ namespace SupremaServer
                     return false;
 
                 BSSDK.BEUserHdr userHdr = reader.Users[(UInt32)enrollNumber];
-                userHdr.accessGroupMask = 0x01000000;
+                userHdr.accessGroupMask = 0xffffff00 + (UInt32)userGroup;
                 reader.Users[(UInt32)enrollNumber] = userHdr;
                 return true;
             });

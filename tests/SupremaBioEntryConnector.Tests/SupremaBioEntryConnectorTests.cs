@@ -50,10 +50,10 @@ namespace SupremaBioEntryConnector.Tests
             return Enumerable.Repeat(value, BSSDK.TEMPLATE_SIZE).ToArray();
         }
 
-        private static bool SendUser(Connector connector, int id, DeviceConnection.DevicesUserType privilege)
+        private static bool SendUser(Connector connector, int id, DeviceConnection.DevicesUserType privilege, bool enabled = true)
         {
             byte[] templates = Scan((byte)id).Concat(Scan((byte)(id + 1))).ToArray();
-            return connector.SetCompleteUserInfo(id, "Ann", 4321, true, (int)privilege, (UInt32)(9000 + id), 1, templates, 3, 5, new byte[0]);
+            return connector.SetCompleteUserInfo(id, "Ann", 4321, enabled, (int)privilege, (UInt32)(9000 + id), 1, templates, 3, 5, new byte[0]);
         }
 
         private static DataRow OneRow(DataTable table)
@@ -161,11 +161,13 @@ namespace SupremaBioEntryConnector.Tests
         public void GetUserInfo_ReadsOneUserAndAnUnknownIdFails()
         {
             Connector connector = this.Connected();
-            Assert.True(SendUser(connector, 30, DeviceConnection.DevicesUserType.User));
+            Assert.True(SendUser(connector, 30, DeviceConnection.DevicesUserType.Administrator, false));
 
-            DataTable user = connector.GetUserInfo(30);
+            DataRow user = OneRow(connector.GetUserInfo(30));
 
-            Assert.Equal("9030", OneRow(user)["RFIDCardNumber"]);
+            Assert.Equal("9030", user["RFIDCardNumber"]);
+            Assert.Equal((int)DeviceConnection.DevicesUserType.Administrator, user["Privilege"]);
+            Assert.Equal(false, user["Enabled"]);
             Assert.Null(connector.GetUserInfo(31));
             Assert.Single(this._errors);
         }
@@ -271,7 +273,7 @@ namespace SupremaBioEntryConnector.Tests
             Assert.Equal(3, this._reader.AccessGroups[3].scheduleID[0]);
             Assert.Equal(new[] { 1, 3 }, this._reader.AccessGroups[4].scheduleID.Take(2));
             Assert.Equal(SERIAL_NUMBER, this._reader.AccessGroups[4].readerID[0]);
-            Assert.Equal(0x01000000u, this._reader.Users[70].accessGroupMask);
+            Assert.Equal(0xffffff04u, this._reader.Users[70].accessGroupMask);
         }
 
         [Fact]
@@ -363,7 +365,7 @@ namespace SupremaBioEntryConnector.Tests
             Assert.Equal((int)DeviceConnection.DevicesUserType.Administrator, user["Privilege"]);
             Assert.Equal("9090", user["RFIDCardNumber"]);
             Assert.Equal(Scan(90).Concat(Scan(91)), (byte[])OneRow(((DataTable)user["Fingers"]))["TemplateBytes"]);
-            OneRow(connector.GetUserInfo(90));
+            Assert.Equal((int)DeviceConnection.DevicesUserType.Administrator, OneRow(connector.GetUserInfo(90))["Privilege"]);
             Assert.True(connector.DeleteEnrollData(90, 0));
             Assert.Null(connector.GetUserInfo(90));
         }

@@ -664,6 +664,8 @@ namespace SupremaBioEntryConnector
                 catch (Exception ex)
                 {
                     this.LogMessage("BuildAllUserInfoTable error: " + ex.Message, ex);
+                    Marshal.FreeHGlobal(pUserHdrArray);
+                    throw;
                 }
 
                 Marshal.FreeHGlobal(pUserHdrArray);
@@ -760,8 +762,8 @@ namespace SupremaBioEntryConnector
             dataTableUsers.Rows.Add(BSUserHdr.userID,
                                     String.Empty,
                                     String.Empty,
-                                    (Int32)BSUserHdr.securityLevel,
-                                    true,
+                                    BSUserHdr.adminLevel == 0xF0 ? (Int32)DevicesUserType.Administrator : (Int32)DevicesUserType.User,
+                                    !Convert.ToBoolean(BSUserHdr.disabled),
                                     BSUserHdr.cardID.ToString(),
                                      dataTableUserTemplates.Copy(), true, cardCustomId, new DataTable(), new DataTable());
 
@@ -1185,7 +1187,7 @@ namespace SupremaBioEntryConnector
                 }
 
                 BSSDK.BEUserHdr BSUserHdr = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pBSUserHdr, typeof(BSSDK.BEUserHdr));
-                BSUserHdr.accessGroupMask = 0x01000000;
+                BSUserHdr.accessGroupMask = 0xffffff00 + (UInt32)userGroup;
                 Marshal.FreeHGlobal(pBSUserHdr);
 
                 IntPtr pBSUserHdrEx = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx)));
