@@ -137,9 +137,7 @@ namespace SupremaServer
                 DataTable dataTableUsers = AccessUtils.AccessUtils.GenerateUserInformationTable();
                 foreach (BSSDK.BEUserHdr userHdr in reader.Users.Values)
                 {
-                    int privilege = userHdr.adminLevel == ADMIN_LEVEL_ADMINISTRATOR ? PRIVILEGE_ADMINISTRATOR : PRIVILEGE_USER;
-                    AddUserRow(dataTableUsers, reader, userHdr, Encoding.UTF8.GetString(userHdr.password).Replace("\0", String.Empty),
-                        privilege, userHdr.disabled == 0);
+                    AddUserRow(dataTableUsers, reader, userHdr, Encoding.UTF8.GetString(userHdr.password).Replace("\0", String.Empty));
                 }
                 return dataTableUsers;
             });
@@ -153,8 +151,7 @@ namespace SupremaServer
                     return null;
 
                 DataTable dataTable = AccessUtils.AccessUtils.GenerateUserInformationTable();
-                int privilege = reader.Users[ID].adminLevel == ADMIN_LEVEL_ADMINISTRATOR ? PRIVILEGE_ADMINISTRATOR : PRIVILEGE_USER;
-                AddUserRow(dataTable, reader, reader.Users[ID], String.Empty, privilege, reader.Users[ID].disabled == 0);
+                AddUserRow(dataTable, reader, reader.Users[ID], String.Empty);
                 return dataTable;
             });
 
@@ -166,8 +163,9 @@ namespace SupremaServer
             return dataTableUsers;
         }
 
-        private static void AddUserRow(DataTable dataTableUsers, BSSDK.Reader reader, BSSDK.BEUserHdr userHdr, string password, int privilege, bool enabled)
+        private static void AddUserRow(DataTable dataTableUsers, BSSDK.Reader reader, BSSDK.BEUserHdr userHdr, string password)
         {
+            int privilege = userHdr.adminLevel == ADMIN_LEVEL_ADMINISTRATOR ? PRIVILEGE_ADMINISTRATOR : PRIVILEGE_USER;
             int fingerSize = BSSDK.TEMPLATE_SIZE * NUMBER_OF_SCANS;
             byte[] templates = reader.Templates[userHdr.userID];
             DataTable dataTableUserTemplates = AccessUtils.AccessUtils.GenerateFingerTable();
@@ -179,7 +177,7 @@ namespace SupremaServer
                 dataTableUserTemplates.Rows.Add(tmpIndex, String.Empty, fingerSize, template);
             }
 
-            dataTableUsers.Rows.Add(userHdr.userID, String.Empty, password, privilege, enabled, userHdr.cardID.ToString(),
+            dataTableUsers.Rows.Add(userHdr.userID, String.Empty, password, privilege, userHdr.disabled == 0, userHdr.cardID.ToString(),
                 dataTableUserTemplates, true, (int)userHdr.cardCustomID, new DataTable(), new DataTable());
         }
 
