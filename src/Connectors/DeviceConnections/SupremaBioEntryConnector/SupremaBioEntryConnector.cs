@@ -77,9 +77,8 @@ namespace SupremaBioEntryConnector
             try
             {
                 IntPtr pLogRecordArray = Marshal.AllocHGlobal(128 * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
-                BSSDK.BSLogRecord[] logHeaderArray = new BSSDK.BSLogRecord[128];
                 Int32 cntLogR = 0;
-                Int32 ret = BSSDK.BS_ReadLogCache(_handle, ref cntLogR, pLogRecordArray);
+                BSSDK.BS_ReadLogCache(_handle, ref cntLogR, pLogRecordArray);
 
                 for (int i = 0; i < cntLogR; i++)
                 {
@@ -444,11 +443,9 @@ namespace SupremaBioEntryConnector
 
                 System.Threading.Thread.Sleep(200);
 
-                byte[] TemplateData = new byte[TEMPLATE_SIZE];
-
                 if (templates.Length == 0)
                 {
-                    templates = new byte[TEMPLATE_SIZE * 2];
+                    templates = new byte[TEMPLATE_SIZE * NUMBER_OF_SCANS];
                 }
 
                 int checksum = 0;
@@ -749,7 +746,7 @@ namespace SupremaBioEntryConnector
                 dataTableUserTemplates.Rows.Add(tmpIndex, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, template.Clone());
             }
 
-            Int32 cardCustomId = Convert.ToInt32("1");
+            Int32 cardCustomId = 1;
             try
             {
                 cardCustomId = Convert.ToInt32(BSUserHdr.cardCustomID);
@@ -790,11 +787,7 @@ namespace SupremaBioEntryConnector
 
                     return _supremaServer.FirmwareVersion(this._ip);
                 }
-                string buffer = String.Empty;
-
                 IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSSysInfoConfig)));
-
-                BSSDK.BSSysInfoConfig sysconfig = new BSSDK.BSSysInfoConfig();
 
                 if (BSSDK.BS_ReadSysInfoConfig(this._handle, ptr) != 0)
                 {
@@ -802,10 +795,9 @@ namespace SupremaBioEntryConnector
                     throw new Exception();
                 }
 
-                sysconfig = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(ptr, typeof(BSSDK.BSSysInfoConfig));
+                BSSDK.BSSysInfoConfig sysconfig = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(ptr, typeof(BSSDK.BSSysInfoConfig));
                 Marshal.FreeHGlobal(ptr);
-                buffer = Encoding.ASCII.GetString(sysconfig.firmwareVersion).TrimEnd('\0');
-                return buffer;
+                return Encoding.ASCII.GetString(sysconfig.firmwareVersion).TrimEnd('\0');
             }
             catch
             {
@@ -980,7 +972,7 @@ namespace SupremaBioEntryConnector
                 tm.Elapsed += new ElapsedEventHandler(delayTime_Elapsed);
                 try
                 {
-                    int result = BSSDK.BS_RelayControlEx(_handle, 0, 0, false);
+                    BSSDK.BS_RelayControlEx(_handle, 0, 0, false);
                     tm.Start();
                     return true;
                 }
@@ -999,7 +991,7 @@ namespace SupremaBioEntryConnector
         void delayTime_Elapsed(object sender, ElapsedEventArgs e)
         {
             (sender as System.Timers.Timer).Stop();
-            int result = BSSDK.BS_RelayControlEx(_handle, 0, 0, true);
+            BSSDK.BS_RelayControlEx(_handle, 0, 0, true);
         }
 
         public override bool SetTZInfo(int timeZoneNumber, Hashtable weekTimeZone)
@@ -1034,7 +1026,7 @@ namespace SupremaBioEntryConnector
                 }
 
                 timeSchedule.reserved = new Int32[2];
-                timeSchedule.scheduleID = Convert.ToInt32(timeZoneNumber);
+                timeSchedule.scheduleID = timeZoneNumber;
                 byte[] pbyScheduleName = Encoding.Default.GetBytes(ACCESS_TZ_NAME + "_" + timeZoneNumber.ToString());
                 Buffer.BlockCopy(pbyScheduleName, 0, timeSchedule.name, 0, pbyScheduleName.Length);
 
@@ -1119,7 +1111,7 @@ namespace SupremaBioEntryConnector
                 accessGroup.scheduleID = new Int32[32];
                 accessGroup.reserved = new Int32[2];
 
-                accessGroup.groupID = Convert.ToInt32(groupId);
+                accessGroup.groupID = groupId;
                 byte[] pbyAccessGroupName = Encoding.Unicode.GetBytes(ACCESS_GROUP_NAME + "_" + groupId);
                 Buffer.BlockCopy(pbyAccessGroupName, 0, accessGroup.name, 0, pbyAccessGroupName.Length);
                 accessGroup.numOfReader = 1;
@@ -1562,8 +1554,6 @@ namespace SupremaBioEntryConnector
                     return true;
                 }
 
-                String statusString = String.Empty;
-
                 byte[] enrollTemplate = new byte[TEMPLATE_SIZE];
                 int bsResult = 0;
 
@@ -1610,8 +1600,6 @@ namespace SupremaBioEntryConnector
                     _templateFinal = _supremaServer.StartEnroll(this._ip, userId, fingerID);
                     return _templateFinal;
                 }
-
-                String statusString = String.Empty;
 
                 byte[] enrollTemplate = new byte[TEMPLATE_SIZE];
                 int bsResult = 0;
