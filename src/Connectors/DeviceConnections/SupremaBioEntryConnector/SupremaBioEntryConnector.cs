@@ -82,13 +82,13 @@ namespace SupremaBioEntryConnector
 
                 for (int i = 0; i < cntLogR; i++)
                 {
-                    BSSDK.BSLogRecord logH = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
+                    BSSDK.BSLogRecord recordLog = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(pLogRecordArray.ToInt64() + i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))),
                       typeof(BSSDK.BSLogRecord));
-                    this.LogMessage(string.Format("eventTime: {0}, eventType: {1}, subEvent: {2}, tnaEvent: {3}, ", logH.eventTime,
-                                logH.eventType, logH.subEvent, logH.tnaEvent));
-                    if (logH.userID != 0 && logH.eventType != 23)
+                    this.LogMessage(string.Format("eventTime: {0}, eventType: {1}, subEvent: {2}, tnaEvent: {3}, ", recordLog.eventTime,
+                                recordLog.eventType, recordLog.subEvent, recordLog.tnaEvent));
+                    if (recordLog.userID != 0 && recordLog.eventType != 23)
                     {
-                        DateTime dtLog = new DateTime(1970, 1, 1).AddSeconds(logH.eventTime);
+                        DateTime dtLog = new DateTime(1970, 1, 1).AddSeconds(recordLog.eventTime);
                         if (this.AddHoursInDaylightSavings != 0 && TimeZoneInfo.Local.IsDaylightSavingTime(dtLog))
                         {
                             dtLog = dtLog.AddHours(this.AddHoursInDaylightSavings);
@@ -97,7 +97,7 @@ namespace SupremaBioEntryConnector
                         if (dtLog.Year > 2000)
                         {
                             this.UserVerify(this, new DeviceConnVerifyEventArgs(this._idDevice, this._name, this._ip,
-                                                              Convert.ToInt32(logH.userID), Convert.ToInt32(logH.eventType), dtLog, 1, "-1", "-1", Convert.ToInt32(logH.tnaEvent), -1));
+                                                              Convert.ToInt32(recordLog.userID), Convert.ToInt32(recordLog.eventType), dtLog, 1, "-1", "-1", Convert.ToInt32(recordLog.tnaEvent), -1));
                         }
 
                     }
@@ -734,13 +734,13 @@ namespace SupremaBioEntryConnector
                 throw new Exception();
             }
 
-            BSSDK.BEUserHdr BSUserHdr = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pBSUserHdr, typeof(BSSDK.BEUserHdr));
+            BSSDK.BEUserHdr userHdr = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pBSUserHdr, typeof(BSSDK.BEUserHdr));
 
             Marshal.FreeHGlobal(pBSUserHdr);
 
             byte[] template = new byte[TEMPLATE_SIZE * NUMBER_OF_SCANS];
 
-            for (int tmpIndex = 0; tmpIndex < BSUserHdr.numOfFinger; tmpIndex++)
+            for (int tmpIndex = 0; tmpIndex < userHdr.numOfFinger; tmpIndex++)
             {
                 Buffer.BlockCopy(allTemplates, tmpIndex * TEMPLATE_SIZE * NUMBER_OF_SCANS, template, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
                 dataTableUserTemplates.Rows.Add(tmpIndex, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, template.Clone());
@@ -749,19 +749,19 @@ namespace SupremaBioEntryConnector
             Int32 cardCustomId = 1;
             try
             {
-                cardCustomId = Convert.ToInt32(BSUserHdr.cardCustomID);
+                cardCustomId = Convert.ToInt32(userHdr.cardCustomID);
             }
             catch
             {
                 cardCustomId = 1;
             }
 
-            dataTableUsers.Rows.Add(BSUserHdr.userID,
+            dataTableUsers.Rows.Add(userHdr.userID,
                                     String.Empty,
                                     String.Empty,
-                                    BSUserHdr.adminLevel == 0xF0 ? (Int32)DevicesUserType.Administrator : (Int32)DevicesUserType.User,
-                                    !Convert.ToBoolean(BSUserHdr.disabled),
-                                    BSUserHdr.cardID.ToString(),
+                                    userHdr.adminLevel == 0xF0 ? (Int32)DevicesUserType.Administrator : (Int32)DevicesUserType.User,
+                                    !Convert.ToBoolean(userHdr.disabled),
+                                    userHdr.cardID.ToString(),
                                      dataTableUserTemplates.Copy(), true, cardCustomId, new DataTable(), new DataTable());
 
             return dataTableUsers;
@@ -1178,12 +1178,12 @@ namespace SupremaBioEntryConnector
                     throw new Exception();
                 }
 
-                BSSDK.BEUserHdr BSUserHdr = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pBSUserHdr, typeof(BSSDK.BEUserHdr));
-                BSUserHdr.accessGroupMask = 0xffffff00 + (UInt32)userGroup;
+                BSSDK.BEUserHdr userHdr = (BSSDK.BEUserHdr)Marshal.PtrToStructure(pBSUserHdr, typeof(BSSDK.BEUserHdr));
+                userHdr.accessGroupMask = 0xffffff00 + (UInt32)userGroup;
                 Marshal.FreeHGlobal(pBSUserHdr);
 
                 IntPtr pBSUserHdrEx = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSUserHdrEx)));
-                Marshal.StructureToPtr(BSUserHdr, pBSUserHdrEx, true);
+                Marshal.StructureToPtr(userHdr, pBSUserHdrEx, true);
                 bsResult = BSSDK.BS_EnrollUserBEPlus(this._handle, pBSUserHdrEx, allTemplates);
                 Marshal.FreeHGlobal(pBSUserHdrEx);
 
@@ -1225,10 +1225,10 @@ namespace SupremaBioEntryConnector
                         string[] arrCard = result.Split(';');
                         if (arrCard.Length > 1)
                         {
-                            UInt32 cardN = Convert.ToUInt32(arrCard[0]);
-                            Int32 cardC = Convert.ToInt32(arrCard[1]);
+                            UInt32 cardNumber = Convert.ToUInt32(arrCard[0]);
+                            Int32 cardCustomId = Convert.ToInt32(arrCard[1]);
                             this.RFIDCardVerify(this, 
-                                new RFIDCardVerifyEventArgs(this._idDevice, this._name, this._ip, cardN, Convert.ToUInt32(cardC)));
+                                new RFIDCardVerifyEventArgs(this._idDevice, this._name, this._ip, cardNumber, Convert.ToUInt32(cardCustomId)));
                             return true;
                         }
                     }
