@@ -125,7 +125,7 @@ namespace SupremaBioEntryConnector
 
             int bsResult = BSSDK.BS_InitSDK();
 
-            if (bsResult != 0)
+            if (bsResult != BSSDK.BS_SUCCESS)
             {
                 this.LogMessage("BSSDK.BS_InitSDK(); return false  ");
                 return false;
@@ -166,7 +166,7 @@ namespace SupremaBioEntryConnector
                 bsResult = BSSDK.BS_OpenSocket(this._ip, this._port, ref this._handle);
 
                 this.LogMessage("device: " + this._name + ", handle: " + this._handle);
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     this._handle = 0;
                     this.LogMessage("_serialNumber:  " + this._serialNumber);
@@ -178,7 +178,7 @@ namespace SupremaBioEntryConnector
                 bsResult = BSSDK.BS_SetDeviceID(this._handle, this._serialNumber, _deviceTypeSuprema);
                 this.LogMessage("result BSSDK.BS_SetDeviceID:  " + bsResult);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     this.LogMessage("Error BS_SetDeviceID:  " + bsResult);
                     throw new Exception();
@@ -189,7 +189,7 @@ namespace SupremaBioEntryConnector
                     bsResult = BSSDK.BS_SetDefaultTimeout(this._handle, 30000);
                     this.LogMessage("result BSSDK.BS_SetDefaultTimeout:  " + bsResult);
 
-                    if (bsResult != 0)
+                    if (bsResult != BSSDK.BS_SUCCESS)
                     {
                         this.LogMessage("Error BS_SetDefaultTimeout:  result= " + bsResult);
                     }
@@ -201,7 +201,7 @@ namespace SupremaBioEntryConnector
 
                 bsResult = BSSDK.BS_ClearLogCache(this._handle);
                 this.LogMessage("result BSSDK.BS_ClearLogCache:  " + bsResult);
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     this.LogMessage("Error BS_ClearLogCache:  " + bsResult);
                     throw new Exception();
@@ -248,7 +248,7 @@ namespace SupremaBioEntryConnector
 
                 int bsResult = BSSDK.BS_CloseSocket(this._handle);
 
-                if (bsResult == 0)
+                if (bsResult == BSSDK.BS_SUCCESS)
                 {
                     this._connected = false;
                     this.DisconnectedDevice(this, this._idDevice);
@@ -302,7 +302,7 @@ namespace SupremaBioEntryConnector
                 int deleteLogCount = 0;
                 Int32 bsResult = BSSDK.BS_DeleteLog(this._handle, 0, ref deleteLogCount);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -334,13 +334,13 @@ namespace SupremaBioEntryConnector
                 int delLogCount = 0;
                 Int32 bsResult = BSSDK.BS_DeleteLog(this._handle, 0, ref delLogCount);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
 
                 bsResult = BSSDK.BS_DeleteAllUser(this._handle);
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -389,7 +389,7 @@ namespace SupremaBioEntryConnector
 
                 int bsResult = BSSDK.BS_SetTime(this._handle, time_t);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -534,7 +534,7 @@ namespace SupremaBioEntryConnector
 
                 Marshal.FreeHGlobal(userHdrPtr);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -598,7 +598,7 @@ namespace SupremaBioEntryConnector
                 this.LogMessage("numUser BS_GetUserDBInfo: " + numUser);
                 this.LogMessage("numTemplate BS_GetUserDBInfo: " + numTemplate);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -692,7 +692,7 @@ namespace SupremaBioEntryConnector
             IntPtr pBSUserHdr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BEUserHdr)));
             int result = BSSDK.BS_GetUserBEPlus(this._handle, ID, pBSUserHdr, allTemplates);
 
-            if (result != 0)
+            if (result != BSSDK.BS_SUCCESS)
             {
                 Marshal.FreeHGlobal(pBSUserHdr);
                 return null;
@@ -728,7 +728,7 @@ namespace SupremaBioEntryConnector
 
             int result = BSSDK.BS_GetUserBEPlus(this._handle, ID, pBSUserHdr, allTemplates);
 
-            if (result != 0)
+            if (result != BSSDK.BS_SUCCESS)
             {
                 Marshal.FreeHGlobal(pBSUserHdr);
                 throw new Exception();
@@ -789,7 +789,7 @@ namespace SupremaBioEntryConnector
                 }
                 IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSSysInfoConfig)));
 
-                if (BSSDK.BS_ReadSysInfoConfig(this._handle, ptr) != 0)
+                if (BSSDK.BS_ReadSysInfoConfig(this._handle, ptr) != BSSDK.BS_SUCCESS)
                 {
                     Marshal.FreeHGlobal(ptr);
                     throw new Exception();
@@ -832,7 +832,7 @@ namespace SupremaBioEntryConnector
 
                 Int32 bsResult = BSSDK.BS_GetLogCount(_handle, ref logCount);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     Disconnect();
                     Thread.Sleep(2000);
@@ -841,7 +841,7 @@ namespace SupremaBioEntryConnector
                     bsResult = BSSDK.BS_GetLogCount(_handle, ref logCount);
                 }
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     this.LogMessage("Error Getting BS_GetLogCount: " + bsResult);
                     throw new Exception();
@@ -861,7 +861,7 @@ namespace SupremaBioEntryConnector
                         bsResult = BSSDK.BS_ReadNextLog(_handle, 0, 0, ref cntRead, pTempLog);
                     }
 
-                    if (bsResult != 0)
+                    if (bsResult != BSSDK.BS_SUCCESS)
                     {
                         this.LogMessage("Error BS_ReadLog or BS_ReadNextLog: " + bsResult);
                         Marshal.FreeHGlobal(pLogRecordArray);
@@ -1055,7 +1055,7 @@ namespace SupremaBioEntryConnector
                 bsResult = BSSDK.BS_AddTimeScheduleEx(this._handle, pBSTimeSchedule);
                 Marshal.FreeHGlobal(pBSTimeSchedule);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -1128,7 +1128,7 @@ namespace SupremaBioEntryConnector
                 bsResult = BSSDK.BS_AddAccessGroupEx(this._handle, pBSAccessGroup);
                 Marshal.FreeHGlobal(pBSAccessGroup);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -1172,7 +1172,7 @@ namespace SupremaBioEntryConnector
 
                 int bsResult = BSSDK.BS_GetUserBEPlus(this._handle, (UInt32)enrollNumber, pBSUserHdr, allTemplates);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     Marshal.FreeHGlobal(pBSUserHdr);
                     throw new Exception();
@@ -1187,7 +1187,7 @@ namespace SupremaBioEntryConnector
                 bsResult = BSSDK.BS_EnrollUserBEPlus(this._handle, pBSUserHdrEx, allTemplates);
                 Marshal.FreeHGlobal(pBSUserHdrEx);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -1241,7 +1241,7 @@ namespace SupremaBioEntryConnector
                 int outCardCustomID = 0;
                 Int32 readCardRes = BSSDK.BS_ReadCardIDEx(this._handle, ref outCardID, ref outCardCustomID);
 
-                if (readCardRes != 0)
+                if (readCardRes != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception("Error BSSDK.BS_ReadCardIDEx : " + readCardRes);
                 }
@@ -1281,7 +1281,7 @@ namespace SupremaBioEntryConnector
                 int outCardCustomID = 0;
                 Int32 readCardRes = BSSDK.BS_ReadCardIDEx(this._handle, ref outCardID, ref outCardCustomID);
 
-                if (readCardRes != 0)
+                if (readCardRes != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception("Error BSSDK.BS_ReadCardIDEx : " + readCardRes);
                 }
@@ -1561,7 +1561,7 @@ namespace SupremaBioEntryConnector
                 {
                     bsResult = BSSDK.BS_ScanTemplate(_handle, enrollTemplate);
 
-                    if (bsResult != 0)
+                    if (bsResult != BSSDK.BS_SUCCESS)
                     {
                         this.LogMessage("Suprema BioEntry, read fingerprint error, result: " + bsResult);
                         return false;
@@ -1608,7 +1608,7 @@ namespace SupremaBioEntryConnector
                 {
                     bsResult = BSSDK.BS_ScanTemplate(_handle, enrollTemplate);
 
-                    if (bsResult != 0)
+                    if (bsResult != BSSDK.BS_SUCCESS)
                     {
                         this.LogMessage("Suprema BioEntry, read fingerprint error, result: " + bsResult);
                         return null;
@@ -1679,7 +1679,7 @@ namespace SupremaBioEntryConnector
 
                 int bsResult = BSSDK.BS_Reset(this._handle);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -1851,7 +1851,7 @@ namespace SupremaBioEntryConnector
 
                 int bsResult = BSSDK.BS_Reset(this._handle);
 
-                if (bsResult != 0)
+                if (bsResult != BSSDK.BS_SUCCESS)
                 {
                     throw new Exception();
                 }
@@ -1953,7 +1953,7 @@ namespace SupremaBioEntryConnector
             
             Int32 resVal = BSSDK.BS_GetTime(this._handle, ref supTime);
 
-            if (resVal == 0)
+            if (resVal == BSSDK.BS_SUCCESS)
             {
                 return true;
             }
